@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using Fleck;
+using Newtonsoft.Json;
+
+namespace VisualBackground
+{
+    public class PictureSend
+    {
+        /// <summary>
+        /// 采集对象
+        /// </summary>
+        public PickPicture pickPicture = new PickPicture();
+
+        /// <summary>
+        /// 设备集合
+        /// </summary>
+        List<IWebSocketConnection> webSocketConnections = new List<IWebSocketConnection>();
+
+        public void Start(string port)
+        {
+
+            WebSocketServer webSocketServer = new WebSocketServer("ws://0.0.0.0:" + port, true);
+            webSocketServer.Start(socket =>
+            {
+                socket.OnOpen = () =>
+                {
+                    webSocketConnections.Add(socket);
+                    Console.WriteLine("Open!");
+                };
+                socket.OnClose = () =>
+                {
+                    webSocketConnections.Remove(socket);
+
+                    if (webSocketConnections.Count==0)
+                    {
+                        pickPicture.stop();
+                    }
+
+                    Console.WriteLine("Close!");
+                };
+                socket.OnError = (ex) =>
+                {
+                    webSocketConnections.Remove(socket);
+
+                    if (webSocketConnections.Count == 0)
+                    {
+                        pickPicture.stop();
+                    }
+
+                    Console.WriteLine("error "+ex.ToString());
+                };
+                socket.OnMessage = message =>
+                  {
+                      var videoMsg=JsonConvert.DeserializeObject<VideoInfoMsg<VideoInfo>>(message);
+                      if (videoMsg.Code==MsgType.OPEN)
+                      {
+                          try {
+                              pickPicture.OnDataCome -= Picture_OnDataCome;
+                              pickPicture.OnDataCome += Picture_OnDataCome;
+                              pickPicture.start(videoMsg.Body);
+                          }
+                          catch (Exception ex)
+                          {
+                              VideoInfoMsg<string> videoInfo = new VideoInfoMsg<string>();
+                              videoInfo.Code = MsgType.OPEN_ERROR;
+                              videoInfo.Body = ex.ToString();
+                              socket.Send(JsonConvert.SerializeObject(videoInfo));
+                          }
+                      }
+                      else if (videoMsg.Code == MsgType.CLOSE)
+                      {
+                          try
+                          {
+                              pickPicture.stop();
+                          }
+                          catch (Exception ex)
+                          {
+                              VideoInfoMsg<string> videoInfo = new VideoInfoMsg<string>();
+                              videoInfo.Code = MsgType.CLOSE_ERROR;
+                              videoInfo.Body = ex.ToString();
+                              socket.Send(JsonConvert.SerializeObject(videoInfo));
+
+                          }
+                      }
+ 
+
+                  };
+            });
+
+        }
+
+        private void Picture_OnDataCome(PickPicture camera,VideoInfo videoInfo, MsgType msgType,byte[] data)
+        {
+            webSocketConnections.ForEach(a => {
+                VideoInfoMsg<Object> videoInfoMsg = new VideoInfoMsg<object>();
+                videoInfoMsg.Code = msgType;
+                a.Send(JsonConvert.SerializeObject(videoInfoMsg));
+
+                a.Send(data);
+            });
+        }
+    }
+}
