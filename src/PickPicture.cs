@@ -208,8 +208,6 @@ namespace VisualBackground
                     return;
                 }
 
-                task = Task.Factory.StartNew(() =>
-                {
                     System.Console.WriteLine("begin");
                     int res = 0;
                     //获取摄像头的实力
@@ -264,6 +262,8 @@ namespace VisualBackground
                     isStart = true;
 
 
+                task = Task.Factory.StartNew(() =>
+                {
                     while (isStart)
                     {
                         int size = 0;

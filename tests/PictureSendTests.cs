@@ -81,6 +81,20 @@ namespace VisualBackground.Tests
         }
 
         [Fact]
+        public void FailingOpenAnswersOpenErrorAndAGoodOpenThenStreams()
+        {
+            using (var client = new Client(StartServer()))
+            {
+                client.Send(Open(",\"BackImg\":\"/no/such/picture.png\""));
+                var answer = Newtonsoft.Json.JsonConvert.DeserializeObject<VideoInfoMsg<string>>(Assert.IsType<string>(client.Next()));
+                Assert.Equal(MsgType.OPEN_ERROR, answer.Code);
+                Assert.Contains("设置背景出错", answer.Body);
+                client.Send(Open());
+                Assert.Equal(W * H * 2, Frame(client, out _).Length);
+            }
+        }
+
+        [Fact]
         public void CloseStopsTheFrames()
         {
             using (var client = new Client(StartServer()))
