@@ -36,5 +36,14 @@ namespace VisualBackground.Tests
                 }
             }
         }
+
+        [Fact]
+        public void TimeStampCountsMilliseconds()
+        {
+            ulong first = PickPicture.getTimeStampQPC();
+            Thread.Sleep(200);
+            ulong elapsed = PickPicture.getTimeStampQPC() - first;
+            Assert.InRange(elapsed, 150UL, 4999UL);
+        }
     }
 }
