@@ -5,6 +5,7 @@
    background image and the replace flag but draws no background. SwsScaleYUY2toRGBA converts
    for real through libswscale. */
 #include <pthread.h>
+#include <stddef.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -23,10 +24,12 @@
 
 typedef struct Capture {
     struct Capture *next;
-    int destroyed, started, threads, width, height, nv12, replaceBg, frameNo, capacity;
+    unsigned char *frame;
+    int capacity, destroyed;
+    /* from here on cleared when a destroyed instance is taken again */
+    int started, threads, width, height, nv12, replaceBg, frameNo;
     char *url, *bgPath;
     long long due;
-    unsigned char *frame;
 } Capture;
 
 /* instances are kept after CaptureDestroyInstance, so a late call with an old handle stays safe;
@@ -59,11 +62,8 @@ long long CaptureCreateInstance(int type)
     }
     free(c->url);
     free(c->bgPath);
-    unsigned char *frame = c->frame;
-    Capture *next = c->next;
-    int capacity = c->capacity;
-    memset(c, 0, sizeof *c);
-    c->next = next, c->frame = frame, c->capacity = capacity;
+    memset(&c->started, 0, sizeof *c - offsetof(Capture, started));
+    c->destroyed = 0;
     pthread_mutex_unlock(&lock);
     return (long long)c;
 }
