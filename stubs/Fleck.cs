@@ -29,7 +29,7 @@ namespace Fleck
         public void Start(Action<IWebSocketConnection> config)
         {
             var server = new WebSocketSharp.Server.WebSocketServer(System.Net.IPAddress.Parse(location.Host), location.Port);
-            server.AddWebSocketService<Connection>("/", connection => config(connection));
+            server.AddWebSocketService<Connection>("/", config);
             server.Start();
         }
 

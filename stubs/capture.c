@@ -106,11 +106,12 @@ int CaptureSetOpt(long long handle, int opt, void *value, int size)
 int CaptureOpen(long long handle)
 {
     Capture *c = (Capture *)handle;
+    int size = frame_size(c);
     if (c->width <= 0 || c->height <= 0 || !c->url)
         return 0;
-    if (c->capacity < frame_size(c)) {
-        c->frame = realloc(c->frame, frame_size(c));
-        c->capacity = frame_size(c);
+    if (c->capacity < size) {
+        c->frame = realloc(c->frame, size);
+        c->capacity = size;
     }
     return 1;
 }

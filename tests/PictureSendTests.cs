@@ -47,7 +47,10 @@ namespace VisualBackground.Tests
                         double luma = 1.164 * (yuy2[(y * W + x) * 2] - 16), u = yuy2[pair + 1] - 128, v = yuy2[pair + 3] - 128;
                         double[] expected = { luma + 1.596 * v, luma - 0.391 * u - 0.813 * v, luma + 2.018 * u };
                         for (int c = 0; c < 3; c++)
-                            Assert.InRange(rgba[(y * W + x) * 4 + c], Math.Min(255, Math.Max(0, expected[c])) - 3, Math.Min(255, Math.Max(0, expected[c])) + 3);
+                        {
+                            double clamped = Math.Min(255, Math.Max(0, expected[c]));
+                            Assert.InRange(rgba[(y * W + x) * 4 + c], clamped - 3, clamped + 3);
+                        }
                     }
                 }
             }
