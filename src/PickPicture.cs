@@ -79,7 +79,7 @@ namespace VisualBackground
         /// <param name="ApInfo"></param>
         /// <returns></returns>
         [DllImport("libCapture.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern IntPtr CaptureGetData(long AllHandle, ref int ApuOutSizec, [Out] bclMediaData ApInfo);
+        public static extern IntPtr CaptureGetData(long AllHandle, ref int ApuOutSizec, ref bclMediaData ApInfo);
 
 
         /// <summary>
@@ -268,7 +268,7 @@ namespace VisualBackground
                     {
                         int size = 0;
                         bclMediaData bclMediaData = new bclMediaData();
-                        var ptr = CaptureGetData(handle, ref size, bclMediaData);
+                        var ptr = CaptureGetData(handle, ref size, ref bclMediaData);
                         byte[] byteData = new byte[size];
 
                         if (size > 0)

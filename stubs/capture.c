@@ -126,7 +126,7 @@ int CaptureStart(long long handle)
     return 1;
 }
 
-/* the caller's bclMediaData, passed by value after these two, is left unused */
+/* the caller's bclMediaData, whose address follows these two, is left unused */
 unsigned char *CaptureGetData(long long handle, int *size)
 {
     Capture *c = (Capture *)handle;
