@@ -25,12 +25,12 @@ namespace VisualBackground
             {
                 socket.OnOpen = () =>
                 {
-                    webSocketConnections.Add(socket);
+                    lock (webSocketConnections) webSocketConnections.Add(socket);
                     Console.WriteLine("Open!");
                 };
                 socket.OnClose = () =>
                 {
-                    webSocketConnections.Remove(socket);
+                    lock (webSocketConnections) webSocketConnections.Remove(socket);
 
                     if (webSocketConnections.Count==0)
                     {
@@ -41,7 +41,7 @@ namespace VisualBackground
                 };
                 socket.OnError = (ex) =>
                 {
-                    webSocketConnections.Remove(socket);
+                    lock (webSocketConnections) webSocketConnections.Remove(socket);
 
                     if (webSocketConnections.Count == 0)
                     {
@@ -92,7 +92,9 @@ namespace VisualBackground
 
         private void Picture_OnDataCome(PickPicture camera,VideoInfo videoInfo, MsgType msgType,byte[] data)
         {
-            webSocketConnections.ForEach(a => {
+            List<IWebSocketConnection> connections;
+            lock (webSocketConnections) connections = new List<IWebSocketConnection>(webSocketConnections);
+            connections.ForEach(a => {
                 VideoInfoMsg<Object> videoInfoMsg = new VideoInfoMsg<object>();
                 videoInfoMsg.Code = msgType;
                 a.Send(JsonConvert.SerializeObject(videoInfoMsg));

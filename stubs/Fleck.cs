@@ -43,8 +43,9 @@ namespace Fleck
             Action<Exception> IWebSocketConnection.OnError { get => error; set => error = value; }
             Action<string> IWebSocketConnection.OnMessage { get => message; set => message = value; }
 
-            void IWebSocketConnection.Send(string data) => Send(data);
-            void IWebSocketConnection.Send(byte[] data) => Send(data);
+            // data sent while the connection closes, or after, is ignored, as Fleck does; websocket-sharp throws
+            void IWebSocketConnection.Send(string data) { try { Send(data); } catch (InvalidOperationException) { } }
+            void IWebSocketConnection.Send(byte[] data) { try { Send(data); } catch (InvalidOperationException) { } }
 
             protected override void OnOpen() => open();
             protected override void OnClose(CloseEventArgs e) => close();

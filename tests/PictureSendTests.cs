@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace VisualBackground.Tests
@@ -107,6 +111,34 @@ namespace VisualBackground.Tests
                 client.Send("{\"Code\":1100}");
                 for (int inFlight = 0; inFlight < 8 && client.Next(300) != null; inFlight++) { }
                 Assert.Null(client.Next(500));
+            }
+        }
+
+        [Fact]
+        public void ClientsDroppingTheirConnectionMidStreamLeaveTheFramesFlowing()
+        {
+            int port = StartServer();
+            using (var client = new Client(port))
+            {
+                client.Send(Open());
+                Frame(client, out _);
+                var handshake = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: 127.0.0.1:" + port + "\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
+                    "Sec-WebSocket-Key: AAAAAAAAAAAAAAAAAAAAAA==\r\nSec-WebSocket-Version: 13\r\n\r\n");
+                for (int round = 0; round < 20; round++)
+                {
+                    var dropping = new List<TcpClient>();
+                    for (int join = 0; join < 8; join++)
+                    {
+                        var tcp = new TcpClient("127.0.0.1", port) { LingerState = new LingerOption(true, 0) };
+                        tcp.GetStream().Write(handshake, 0, handshake.Length);
+                        tcp.GetStream().Read(new byte[1024], 0, 1024);
+                        dropping.Add(tcp);
+                    }
+                    Thread.Sleep(30);
+                    dropping.ForEach(tcp => tcp.Close());
+                }
+                using (var late = new Client(port))
+                    Assert.Equal(W * H * 2, Frame(late, out _).Length);
             }
         }
 
