@@ -309,13 +309,14 @@ namespace VisualBackground
             {
                 if (isStart == true)
                 {
-                    int res = CaptureStop(handle);
-                    checkResult(res, "停止采集");
-                    CaptureClose(handle);
-                    checkResult(res, "关闭采集");
-                    CaptureDestroyInstance(handle);
-                    checkResult(res, "释放采集");
                     isStart = false;
+                    Task.WaitAny(task);
+                    int res = CaptureStop(handle);
+                    int closeRes = CaptureClose(handle);
+                    int destroyRes = CaptureDestroyInstance(handle);
+                    checkResult(res, "停止采集");
+                    checkResult(closeRes, "关闭采集");
+                    checkResult(destroyRes, "释放采集");
                 }
             }
         }

@@ -49,7 +49,8 @@ namespace Fleck
 
             protected override void OnOpen() => open();
             protected override void OnClose(CloseEventArgs e) => close();
-            protected override void OnError(ErrorEventArgs e) => error(e.Exception ?? new Exception(e.Message));
+            // as in Fleck, which reports a failed send from the socket's own callback, the handler runs off the sender's thread
+            protected override void OnError(ErrorEventArgs e) => System.Threading.Tasks.Task.Run(() => error(e.Exception ?? new Exception(e.Message)));
             protected override void OnMessage(MessageEventArgs e) { if (e.IsText) message(e.Data); }
         }
     }
