@@ -64,7 +64,7 @@ namespace VisualBackground
                           {
                               VideoInfoMsg<string> videoInfo = new VideoInfoMsg<string>();
                               videoInfo.Code = MsgType.OPEN_ERROR;
-                              videoInfo.Body = ex.ToString();
+                              videoInfo.Body = ex.Message;
                               socket.Send(JsonConvert.SerializeObject(videoInfo));
                           }
                       }
@@ -78,7 +78,7 @@ namespace VisualBackground
                           {
                               VideoInfoMsg<string> videoInfo = new VideoInfoMsg<string>();
                               videoInfo.Code = MsgType.CLOSE_ERROR;
-                              videoInfo.Body = ex.ToString();
+                              videoInfo.Body = ex.Message;
                               socket.Send(JsonConvert.SerializeObject(videoInfo));
 
                           }

@@ -95,7 +95,7 @@ namespace VisualBackground.Tests
                 client.Send(Open(",\"BackImg\":\"/no/such/picture.png\""));
                 var answer = Newtonsoft.Json.JsonConvert.DeserializeObject<VideoInfoMsg<string>>(Assert.IsType<string>(client.Next()));
                 Assert.Equal(MsgType.OPEN_ERROR, answer.Code);
-                Assert.Contains("设置背景出错", answer.Body);
+                Assert.Equal("设置背景出错", answer.Body);
                 client.Send(Open());
                 Assert.Equal(W * H * 2, Frame(client, out _).Length);
             }
