@@ -188,7 +188,7 @@ namespace VisualBackground
 
         public BitmapSource Convert(Bitmap bitmap)
         {
-            System.Drawing.Imaging.BitmapData srcBmpData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
+            System.Drawing.Imaging.BitmapData srcBmpData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             BitmapSource source = BitmapSource.Create(srcBmpData.Width, srcBmpData.Height, bitmap.HorizontalResolution, bitmap.VerticalResolution, System.Windows.Media.PixelFormats.Bgra32, null, srcBmpData.Scan0, srcBmpData.Stride * srcBmpData.Height, srcBmpData.Stride); ;
             bitmap.UnlockBits(srcBmpData);
             return source;
@@ -213,7 +213,8 @@ namespace VisualBackground
                     //获取摄像头的实力
                     handle = CaptureCreateInstance();
                     checkResult(handle, "获取摄像头实例");
-
+                try
+                {
                     int threadSize = videoInfo.ThreadSize;
 
                     res = CaptureSetOpt(handle, CaptureOpt.CAPTURE_SET_MGSEG_THREAD, ref threadSize, sizeof(int));
@@ -252,7 +253,12 @@ namespace VisualBackground
                         visualBg(isVisualOpen);
                         setBgUrl(videoInfo.BackImg);
                     }
-                    
+                }
+                catch
+                {
+                    CaptureDestroyInstance(handle);
+                    throw;
+                }
 
                     //打开摄像头
                     CaptureOpen(handle);
