@@ -208,11 +208,11 @@ namespace VisualBackground
                     return;
                 }
 
-                    System.Console.WriteLine("begin");
-                    int res = 0;
-                    //获取摄像头的实力
-                    handle = CaptureCreateInstance();
-                    checkResult(handle, "获取摄像头实例");
+                System.Console.WriteLine("begin");
+                int res = 0;
+                //获取摄像头的实力
+                handle = CaptureCreateInstance();
+                checkResult(handle, "获取摄像头实例");
                 try
                 {
                     int threadSize = videoInfo.ThreadSize;
@@ -260,12 +260,12 @@ namespace VisualBackground
                     throw;
                 }
 
-                    //打开摄像头
-                    CaptureOpen(handle);
-                    //开始采集
-                    CaptureStart(handle);
-                    //采集中
-                    isStart = true;
+                //打开摄像头
+                CaptureOpen(handle);
+                //开始采集
+                CaptureStart(handle);
+                //采集中
+                isStart = true;
 
 
                 task = Task.Factory.StartNew(() =>
