@@ -142,9 +142,9 @@ namespace VisualBackground
             long count;
             QueryPerformanceCounter(out count);
 
-            long temp;
-            QueryPerformanceFrequency(out temp);
-            return (UInt64)((double)count / (double)temp * 1000);
+            long frequency;
+            QueryPerformanceFrequency(out frequency);
+            return (UInt64)((double)count / frequency * 1000);
         }
 
         [DllImport("libCapture.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -189,7 +189,7 @@ namespace VisualBackground
         public BitmapSource Convert(Bitmap bitmap)
         {
             System.Drawing.Imaging.BitmapData srcBmpData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            BitmapSource source = BitmapSource.Create(srcBmpData.Width, srcBmpData.Height, bitmap.HorizontalResolution, bitmap.VerticalResolution, System.Windows.Media.PixelFormats.Bgra32, null, srcBmpData.Scan0, srcBmpData.Stride * srcBmpData.Height, srcBmpData.Stride); ;
+            BitmapSource source = BitmapSource.Create(srcBmpData.Width, srcBmpData.Height, bitmap.HorizontalResolution, bitmap.VerticalResolution, System.Windows.Media.PixelFormats.Bgra32, null, srcBmpData.Scan0, srcBmpData.Stride * srcBmpData.Height, srcBmpData.Stride);
             bitmap.UnlockBits(srcBmpData);
             return source;
         }
@@ -210,7 +210,7 @@ namespace VisualBackground
 
                 System.Console.WriteLine("begin");
                 int res = 0;
-                //获取摄像头的实力
+                //获取摄像头的实例
                 handle = CaptureCreateInstance();
                 checkResult(handle, "获取摄像头实例");
                 try
