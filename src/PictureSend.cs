@@ -62,10 +62,10 @@ namespace VisualBackground
                           }
                           catch (Exception ex)
                           {
-                              VideoInfoMsg<string> videoInfo = new VideoInfoMsg<string>();
-                              videoInfo.Code = MsgType.OPEN_ERROR;
-                              videoInfo.Body = ex.Message;
-                              socket.Send(JsonConvert.SerializeObject(videoInfo));
+                              VideoInfoMsg<string> errorMsg = new VideoInfoMsg<string>();
+                              errorMsg.Code = MsgType.OPEN_ERROR;
+                              errorMsg.Body = ex.Message;
+                              socket.Send(JsonConvert.SerializeObject(errorMsg));
                           }
                       }
                       else if (videoMsg.Code == MsgType.CLOSE)
@@ -76,10 +76,10 @@ namespace VisualBackground
                           }
                           catch (Exception ex)
                           {
-                              VideoInfoMsg<string> videoInfo = new VideoInfoMsg<string>();
-                              videoInfo.Code = MsgType.CLOSE_ERROR;
-                              videoInfo.Body = ex.Message;
-                              socket.Send(JsonConvert.SerializeObject(videoInfo));
+                              VideoInfoMsg<string> errorMsg = new VideoInfoMsg<string>();
+                              errorMsg.Code = MsgType.CLOSE_ERROR;
+                              errorMsg.Body = ex.Message;
+                              socket.Send(JsonConvert.SerializeObject(errorMsg));
 
                           }
                       }
@@ -94,12 +94,12 @@ namespace VisualBackground
         {
             List<IWebSocketConnection> connections;
             lock (webSocketConnections) connections = new List<IWebSocketConnection>(webSocketConnections);
-            connections.ForEach(a => {
+            connections.ForEach(connection => {
                 VideoInfoMsg<Object> videoInfoMsg = new VideoInfoMsg<object>();
                 videoInfoMsg.Code = msgType;
-                a.Send(JsonConvert.SerializeObject(videoInfoMsg));
+                connection.Send(JsonConvert.SerializeObject(videoInfoMsg));
 
-                a.Send(data);
+                connection.Send(data);
             });
         }
     }
